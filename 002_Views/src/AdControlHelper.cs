@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Windows.Threading;
 using Microsoft.Advertising.Mobile.UI;
 using GaltaDor;
+using MyAdControl;
 
 namespace hsStock
 {
@@ -48,7 +49,7 @@ namespace hsStock
             }
             if (width == 480 && height == 80)
             {
-                string adUnitiId = AdsConfigManager.GetUnitId("hsStock");
+                string adUnitiId = AdsConfigManager.Instance.GetUnitId(AdConfigInfo.Type_MsAd, "hsStock");
                 AdControl newControl = InitAdControl("YOUR_AD_APPLICATION_ID", adUnitiId, 480, 80);
                 if (newControl != null)
                 {

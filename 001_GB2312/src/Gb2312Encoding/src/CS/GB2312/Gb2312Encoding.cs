@@ -123,6 +123,12 @@ namespace GB2312
             return count;
         }
 
+        public override int GetBytes(char[] chars, int charIndex, int charCount, byte[] bytes, int byteIndex)
+        {
+            // this class decodes only
+            throw new NotSupportedException();
+        }
+
         public override int GetCharCount(byte[] bytes, int index, int count)
         {
             return count;
