@@ -120,7 +120,14 @@ namespace WindowsPhone
                 Close();
         }
 
-        public void Deactivate() => Run(() => PhoneApplicationService.Current?.RaiseDeactivated());
+        /// <summary>The user leaves the app (Start button): its page is left and Deactivated is raised;
+        /// the stand-in does not bring it back.</summary>
+        public void Deactivate()
+        {
+            Closed = true;
+            Run(Frame.Leave);
+            Run(() => PhoneApplicationService.Current?.RaiseDeactivated());
+        }
 
         /// <summary>The app closes: its page is left and Closing is raised.</summary>
         public void Close()

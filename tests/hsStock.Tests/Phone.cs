@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Net;
+using System.Windows;
 using Servers;
 using WindowsPhone;
 using Xunit;
@@ -18,6 +19,8 @@ namespace hsStock.Tests
 
         public static PhoneScreen Start(string answers = "", string proxy = null)
         {
+            // answers to the last test's requests land while no app listens
+            Deployment.Current.Dispatcher.Run(TimeSpan.FromSeconds(0.5));
             IsolatedStorageSettings.ApplicationSettings.Clear();
             Output = new StringWriter();
             Console.SetOut(Output);

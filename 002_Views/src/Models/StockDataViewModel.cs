@@ -224,6 +224,7 @@ namespace hsStock
             set
             {
                 todayHigh = value;
+                NotifyPropertyChanged("TodayHigh");
             }
         }
 
@@ -395,7 +396,7 @@ namespace hsStock
                 if (value != transitionMoney)
                 {
                     transitionMoney = value;
-                    NotifyPropertyChanged("TransitionMoney");
+                    NotifyPropertyChanged("DisplayedTransitionMoney");
                 }
             }
         }
