@@ -18,16 +18,21 @@ namespace WindowsPhone
     public class PhoneScreen
     {
         private ContextMenu openMenu;
+        private readonly FrameworkElement shown;
 
-        private PhoneScreen(Application app)
+        private PhoneScreen(Application app, FrameworkElement shown = null)
         {
             App = app;
-            Frame = (PhoneApplicationFrame)app.RootVisual;
+            Frame = app.RootVisual as PhoneApplicationFrame;
+            this.shown = shown;
         }
 
         public Application App { get; }
         public PhoneApplicationFrame Frame { get; }
-        public PhoneApplicationPage Page => Frame.Content as PhoneApplicationPage;
+        public PhoneApplicationPage Page => Frame?.Content as PhoneApplicationPage;
+
+        /// <summary>What the screen shows: the current page, or a control shown by itself.</summary>
+        public FrameworkElement Root => shown ?? Page;
         public bool Closed { get; private set; }
 
         /// <summary>Creates the app, raises Launching and navigates to the start page of Properties/WMAppManifest.xml.</summary>
@@ -40,6 +45,14 @@ namespace WindowsPhone
                 string startPage = XDocument.Load(manifest).Descendants().First(e => e.Name.LocalName == "DefaultTask").Attribute("NavigationPage").Value;
                 screen.Run(() => screen.Frame.Navigate(new Uri("/" + startPage, UriKind.Relative)));
             }
+            return screen;
+        }
+
+        /// <summary>Shows a control by itself, as a library's host app would, and raises its Loaded.</summary>
+        public static PhoneScreen Show(FrameworkElement control)
+        {
+            var screen = new PhoneScreen(Application.Current ?? new Application(), control);
+            screen.Run(control.RaiseLoaded);
             return screen;
         }
 
@@ -66,7 +79,7 @@ namespace WindowsPhone
                     return;
                 }
             }
-            foreach (var pivot in Visible(Page).OfType<Pivot>())
+            foreach (var pivot in Visible(Root).OfType<Pivot>())
             {
                 var header = pivot.Items.OfType<PivotItem>().FirstOrDefault(p => Equals(p.Header, text));
                 if (header != null)
@@ -81,11 +94,18 @@ namespace WindowsPhone
                 Run(() => TapElement(target));
                 return;
             }
-            var button = (Page.ApplicationBar?.Buttons.OfType<ApplicationBarIconButton>() ?? Enumerable.Empty<ApplicationBarIconButton>())
+            var button = (Page?.ApplicationBar?.Buttons.OfType<ApplicationBarIconButton>() ?? Enumerable.Empty<ApplicationBarIconButton>())
                 .FirstOrDefault(b => b.Text == text && b.IsEnabled);
             if (button == null)
                 throw new InvalidOperationException("Nothing on the page shows \"" + text + "\"");
             Run(button.RaiseClick);
+        }
+
+        /// <summary>Taps the spot where the control is: the topmost element there gets the touch.</summary>
+        public void Tap(FrameworkElement control)
+        {
+            FrameworkElement target = Visible(control).Last();
+            Run(() => TapElement(target));
         }
 
         /// <summary>Holds a list item to open its context menu.</summary>
@@ -145,13 +165,13 @@ namespace WindowsPhone
         {
             get
             {
-                if (Page == null)
+                if (Root == null)
                     return "(the app is closed)";
-                var sb = new StringBuilder("== " + Page.GetType().Name + " ==\n");
-                Write(Page, sb);
+                var sb = new StringBuilder("== " + Root.GetType().Name + " ==\n");
+                Write(Root, sb);
                 if (openMenu != null)
                     sb.AppendLine("-- menu: " + string.Join(" ", openMenu.Items.OfType<MenuItem>().Select(m => "[" + m.Header + "]")));
-                var buttons = Page.ApplicationBar?.Buttons.OfType<ApplicationBarIconButton>().ToList();
+                var buttons = Page?.ApplicationBar?.Buttons.OfType<ApplicationBarIconButton>().ToList();
                 if (buttons != null && buttons.Count > 0)
                     sb.AppendLine("-- app bar: " + string.Join(" ", buttons.Select(b => "[" + b.Text + "]")));
                 return sb.ToString();
@@ -162,7 +182,7 @@ namespace WindowsPhone
 
         private TextBox TextBoxNamed(string name)
         {
-            return Page.FindName(name) as TextBox ?? throw new InvalidOperationException("No text box named " + name);
+            return Root.FindName(name) as TextBox ?? throw new InvalidOperationException("No text box named " + name);
         }
 
         private static void TapElement(FrameworkElement target)
@@ -184,7 +204,7 @@ namespace WindowsPhone
 
         private FrameworkElement FindShown(string text, bool exact)
         {
-            return Visible(Page).FirstOrDefault(e =>
+            return Visible(Root).FirstOrDefault(e =>
             {
                 string shown = e is TextBlock t ? t.Text : e is ButtonBase b && b.IsEnabled ? b.Content as string : null;
                 return shown != null && (exact ? shown.Trim() == text : shown.Contains(text));
