@@ -13,15 +13,11 @@ namespace System.Windows.Input
     public class KeyEventArgs : RoutedEventArgs
     {
         public Key Key { get; internal set; }
-        public bool Handled { get; set; }
     }
 
     public class MouseEventArgs : RoutedEventArgs { }
 
-    public class MouseButtonEventArgs : MouseEventArgs
-    {
-        public bool Handled { get; set; }
-    }
+    public class MouseButtonEventArgs : MouseEventArgs { }
 
     public class ManipulationDeltaEventArgs : RoutedEventArgs { }
 }
@@ -63,7 +59,6 @@ namespace System.Windows.Navigation
 
         internal NavigationService(Microsoft.Phone.Controls.PhoneApplicationFrame frame) { this.frame = frame; }
 
-        public bool CanGoBack => frame.CanGoBack;
         public bool Navigate(Uri source) => frame.Navigate(source);
         public void GoBack() => frame.GoBack();
     }

@@ -181,8 +181,6 @@ namespace Microsoft.Phone.Controls
     {
         private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<DependencyObject, GestureListener> listeners = new();
 
-        public static GestureListener GetGestureListener(DependencyObject obj) => listeners.GetValue(obj, o => new GestureListener());
-
         public static void SetGestureListener(DependencyObject obj, GestureListener value) => listeners.AddOrUpdate(obj, value);
     }
 }
@@ -206,7 +204,6 @@ namespace Microsoft.Phone.Shell
     {
         public Uri IconUri { get; set; }
         public string Text { get; set; }
-        public bool IsEnabled { get; set; } = true;
         public event EventHandler Click;
 
         internal void RaiseClick() => Click?.Invoke(this, EventArgs.Empty);

@@ -95,7 +95,7 @@ namespace WindowsPhone
                 return;
             }
             var button = (Page?.ApplicationBar?.Buttons.OfType<ApplicationBarIconButton>() ?? Enumerable.Empty<ApplicationBarIconButton>())
-                .FirstOrDefault(b => b.Text == text && b.IsEnabled);
+                .FirstOrDefault(b => b.Text == text);
             if (button == null)
                 throw new InvalidOperationException("Nothing on the page shows \"" + text + "\"");
             Run(button.RaiseClick);

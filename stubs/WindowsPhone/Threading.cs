@@ -99,19 +99,16 @@ namespace System.Windows.Threading
         internal DateTime Due;
 
         public TimeSpan Interval { get; set; }
-        public bool IsEnabled { get; private set; }
         public event EventHandler Tick;
 
         public void Start()
         {
             Due = DateTime.Now + Interval;
-            IsEnabled = true;
             Deployment.Current.Dispatcher.AddTimer(this);
         }
 
         public void Stop()
         {
-            IsEnabled = false;
             Deployment.Current.Dispatcher.RemoveTimer(this);
         }
 
