@@ -44,7 +44,7 @@ namespace PhoneHost
             Console.OutputEncoding = System.Text.Encoding.UTF8;
             Start.Network();
             PhoneScreen screen = Start.App();
-            screen.Wait(1);
+            screen.Wait(2);
             Console.Write(screen.Text);
             string line;
             while (!screen.Closed && (line = Console.ReadLine()) != null)
