@@ -133,17 +133,7 @@ namespace System.Windows.Controls
 
     public delegate void SelectionChangedEventHandler(object sender, SelectionChangedEventArgs e);
 
-    public class SelectionChangedEventArgs : RoutedEventArgs
-    {
-        public SelectionChangedEventArgs(IList removedItems, IList addedItems)
-        {
-            RemovedItems = removedItems;
-            AddedItems = addedItems;
-        }
-
-        public IList AddedItems { get; }
-        public IList RemovedItems { get; }
-    }
+    public class SelectionChangedEventArgs : RoutedEventArgs { }
 
     /// <summary>Makes one element per item from ItemTemplate, with the item as its DataContext,
     /// and makes them again when an INotifyCollectionChanged source changes.</summary>
@@ -177,10 +167,8 @@ namespace System.Windows.Controls
             {
                 if (value == selectedItem)
                     return;
-                object old = selectedItem;
                 selectedItem = value;
-                SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(
-                    old == null ? new object[0] : new[] { old }, value == null ? new object[0] : new[] { value }));
+                SelectionChanged?.Invoke(this, new SelectionChangedEventArgs { OriginalSource = this });
             }
         }
 

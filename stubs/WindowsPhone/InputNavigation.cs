@@ -24,8 +24,6 @@ namespace System.Windows.Input
 
 namespace System.Windows.Navigation
 {
-    public enum NavigationMode { New, Back }
-
     public delegate void LoadCompletedEventHandler(object sender, NavigationEventArgs e);
 
     public class NavigationEventArgs : EventArgs
@@ -42,14 +40,9 @@ namespace System.Windows.Navigation
 
     public class NavigatingCancelEventArgs : EventArgs
     {
-        public NavigatingCancelEventArgs(Uri uri, NavigationMode mode)
-        {
-            Uri = uri;
-            NavigationMode = mode;
-        }
+        public NavigatingCancelEventArgs(Uri uri) { Uri = uri; }
 
         public Uri Uri { get; }
-        public NavigationMode NavigationMode { get; }
         public bool Cancel { get; set; }
     }
 

@@ -38,7 +38,7 @@ namespace Microsoft.Phone.Controls
             var leaving = Content as PhoneApplicationPage;
             if (leaving != null)
             {
-                var navigating = new NavigatingCancelEventArgs(source, NavigationMode.New);
+                var navigating = new NavigatingCancelEventArgs(source);
                 leaving.OnNavigatingFrom(navigating);
                 if (navigating.Cancel)
                     return false;
@@ -55,7 +55,7 @@ namespace Microsoft.Phone.Controls
         {
             var leaving = Content as PhoneApplicationPage;
             var back = backStack.Peek();
-            var navigating = new NavigatingCancelEventArgs(back.Uri, NavigationMode.Back);
+            var navigating = new NavigatingCancelEventArgs(back.Uri);
             leaving.OnNavigatingFrom(navigating);
             if (navigating.Cancel)
                 return;
@@ -69,7 +69,7 @@ namespace Microsoft.Phone.Controls
             var leaving = Content as PhoneApplicationPage;
             if (leaving == null)
                 return;
-            leaving.OnNavigatingFrom(new NavigatingCancelEventArgs(null, NavigationMode.Back));
+            leaving.OnNavigatingFrom(new NavigatingCancelEventArgs(null));
             leaving.OnNavigatedFrom(new NavigationEventArgs(null, null));
             leaving.RaiseUnloaded();
             Content = null;

@@ -36,8 +36,6 @@ namespace System.Windows
         {
             Left = left; Top = top; Right = right; Bottom = bottom;
         }
-
-        public override string ToString() => $"{Left},{Top},{Right},{Bottom}";
     }
 
     public struct Duration
