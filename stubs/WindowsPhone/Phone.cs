@@ -1,5 +1,6 @@
 // Stand-in for the Windows Phone 7 SDK (Microsoft.Phone.Controls, .Shell, .Tasks, .Info), the phone
-// toolkit, System.Device.Location and IsolatedStorageSettings: the members the code and XAML use.
+// toolkit, System.Device.Location and IsolatedStorageSettings (kept in a file of the app's isolated
+// storage): the members the code and XAML use.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -10,6 +11,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
 using System.Xml.Linq;
+using System.Xml.Serialization;
 using Microsoft.Phone.Shell;
 
 namespace Microsoft.Phone.Controls
@@ -320,10 +322,15 @@ namespace System.Device.Location
 
 namespace System.IO.IsolatedStorage
 {
-    /// <summary>The app's settings: an in-memory dictionary for the process.</summary>
+    /// <summary>The app's settings, kept between starts as on the phone: Save() writes every entry (its key,
+    /// its value's type and the value through XmlSerializer) to one file in the app's isolated storage;
+    /// the first use of ApplicationSettings reads that file, and with no file it is empty.</summary>
     public class IsolatedStorageSettings : Dictionary<string, object>
     {
-        public static IsolatedStorageSettings ApplicationSettings { get; } = new IsolatedStorageSettings();
+        private const string FileName = "__ApplicationSettings.xml";
+        private static IsolatedStorageSettings applicationSettings;
+
+        public static IsolatedStorageSettings ApplicationSettings => applicationSettings ??= Load();
 
         public bool Contains(string key) => ContainsKey(key);
 
@@ -338,6 +345,37 @@ namespace System.IO.IsolatedStorage
             return false;
         }
 
-        public void Save() { }
+        public void Save()
+        {
+            var root = new XElement("Settings");
+            foreach (var entry in this)
+            {
+                var value = new XDocument();
+                using (var writer = value.CreateWriter())
+                    new XmlSerializer(entry.Value.GetType()).Serialize(writer, entry.Value);
+                root.Add(new XElement("Entry", new XAttribute("Key", entry.Key),
+                    new XAttribute("Type", entry.Value.GetType().AssemblyQualifiedName), value.Root));
+            }
+            using (var store = IsolatedStorageFile.GetUserStoreForApplication())
+            using (var stream = store.CreateFile(FileName))
+                root.Save(stream);
+        }
+
+        private static IsolatedStorageSettings Load()
+        {
+            var settings = new IsolatedStorageSettings();
+            using (var store = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                if (!store.FileExists(FileName))
+                    return settings;
+                using (var stream = store.OpenFile(FileName, System.IO.FileMode.Open))
+                    foreach (var entry in XElement.Load(stream).Elements("Entry"))
+                    {
+                        var serializer = new XmlSerializer(Type.GetType((string)entry.Attribute("Type"), true));
+                        settings[(string)entry.Attribute("Key")] = serializer.Deserialize(entry.Elements().First().CreateReader());
+                    }
+            }
+            return settings;
+        }
     }
 }
