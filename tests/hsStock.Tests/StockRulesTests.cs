@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Xunit;
 
 namespace hsStock.Tests
@@ -28,6 +29,21 @@ namespace hsStock.Tests
             Assert.Equal("866手", stock.DisplayedTransitionNum);
             Assert.Equal("128.12万", stock.DisplayedTransitionMoney);
             Assert.Equal("广发证券(深圳: 000776)", stock.Detail_DiplayedNameAndId);
+
+            // a page bound to a stock whose first quote comes later reads again what each change names
+            var bound = new StockDataViewModel { Id = "sh600000", Name = "浦发银行" };
+            var shown = new Dictionary<string, object>();
+            bound.PropertyChanged += (sender, e) => shown[e.PropertyName] = typeof(StockDataViewModel).GetProperty(e.PropertyName).GetValue(bound);
+            bound.TodayOpen = "10.20";
+            bound.YesterdayClose = "10.00";
+            bound.Current = "10.10";
+            bound.TodayHigh = "10.30";
+            bound.TodayLow = "9.80";
+            Assert.Equal("11.00", shown["Up10"]);
+            Assert.Equal("9.00", shown["Down10"]);
+            Assert.Equal("Red", shown["TodayOpenColor"]);
+            Assert.Equal("Red", shown["TodayHighColor"]);
+            Assert.Equal("Green", shown["TodayLowColor"]);
         }
     }
 }

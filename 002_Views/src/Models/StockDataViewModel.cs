@@ -101,6 +101,11 @@ namespace hsStock
                 {
                     yesterdayClose = value;
                     NotifyPropertyChanged("YesterdayClose");
+                    NotifyPropertyChanged("Up10");
+                    NotifyPropertyChanged("Down10");
+                    NotifyPropertyChanged("TodayOpenColor");
+                    NotifyPropertyChanged("TodayHighColor");
+                    NotifyPropertyChanged("TodayLowColor");
                 }
             }
         }
@@ -225,6 +230,7 @@ namespace hsStock
             {
                 todayHigh = value;
                 NotifyPropertyChanged("TodayHigh");
+                NotifyPropertyChanged("TodayHighColor");
             }
         }
 
@@ -272,6 +278,7 @@ namespace hsStock
                 {
                     todayLow = value;
                     NotifyPropertyChanged("TodayLow");
+                    NotifyPropertyChanged("TodayLowColor");
                 }
             }
         }
