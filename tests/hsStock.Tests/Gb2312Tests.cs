@@ -26,6 +26,11 @@ namespace hsStock.Tests
             // the first and the last GB2312 hanzi, a symbol row, and ASCII after a hanzi ending on one byte
             Assert.Equal("啊齄、￥中A", Decode("啊齄、￥中A"));
             Assert.Equal("深证成指7", Decode("深证成指7"));
+
+            // only the bytes asked for, written where asked
+            char[] chars = new char[12];
+            int count = new Gb2312Encoding().GetChars(Cp936.GetBytes("A浦发银行B"), 1, 8, chars, 2);
+            Assert.Equal("浦发银行", new string(chars, 2, count));
         }
 
         [Fact]

@@ -57,15 +57,16 @@ namespace GB2312
 
         public override int GetChars(byte[] bytes, int byteIndex, int byteCount, char[] chars, int charIndex)
         {
-            int charBufferPosition = 0;
+            int charBufferPosition = charIndex;
+            int byteEnd = byteIndex + byteCount;
             char c;
             byte[] gb = new byte[2];
             byte[] gb1 = new byte[2];
             byte[] utf8 = new byte[1];
 
-            for (int j = 0; j < byteCount; j += 2)
+            for (int j = byteIndex; j < byteEnd; j += 2)
             {
-                if (j + 1 >= bytes.Length)
+                if (j + 1 >= byteEnd)
                 {	// least element
                     utf8[0] = bytes[j];
                     Char[] tmpChar = System.Text.Encoding.UTF8.GetChars(utf8);
@@ -89,7 +90,7 @@ namespace GB2312
                 chars[charBufferPosition] = System.Text.Encoding.UTF8.GetChars(utf8)[0];
                 charBufferPosition++;
 
-                if (j + 2 >= bytes.Length)
+                if (j + 2 >= byteEnd)
                 {
                     // this byte is least element
                     utf8[0] = gb[0];
@@ -115,7 +116,7 @@ namespace GB2312
                 charBufferPosition++;
             }
 
-            return charBufferPosition;
+            return charBufferPosition - charIndex;
         }
 
         public override int GetByteCount(char[] chars, int index, int count)
