@@ -50,6 +50,8 @@ namespace System.Windows.Controls
 
         protected override void InsertItem(int index, UIElement item)
         {
+            if (item is FrameworkElement { Parent: not null })
+                throw new InvalidOperationException("Element is already the child of another element.");
             base.InsertItem(index, item);
             if (item is FrameworkElement element)
                 element.Parent = owner;

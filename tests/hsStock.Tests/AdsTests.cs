@@ -10,6 +10,7 @@ using MyAdControl;
 using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
+using WindowsPhone;
 
 [assembly: TestCollectionOrderer("hsStock.Tests.AdsConfigFirst", "hsStock.Tests")]
 
@@ -109,6 +110,16 @@ namespace hsStock.Tests
             var rotateAd = (UserControl)((Grid)screen.Page.FindName("AdControlGrid")).Children[0];
             screen.Tap("关于");
             Assert.Empty(((Panel)rotateAd.Content).Children);
+
+            // another RotateAd loads while the first is shown, then the first leaves with its page
+            screen.Back();
+            var second = new RotateAd();
+            PhoneScreen alone = PhoneScreen.Show(second);
+            Assert.Empty(((Panel)rotateAd.Content).Children);
+            Assert.Contains("[ad: Microsoft Advertising", alone.Text);
+            screen.Tap("关于");
+            Assert.True(alone.WaitUntil(() => alone.Text.Contains("[ad: MobFox MOBFOX_"), 26), alone.Text);
+            ((Panel)screen.Page.Content).Children.Add(second);
             screen.Close();
         }
     }

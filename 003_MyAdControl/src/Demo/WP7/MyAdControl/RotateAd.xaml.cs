@@ -15,7 +15,7 @@ namespace MyAdControl
     public partial class RotateAd 
     {
         public static List<System.Windows.Controls.Control> adControlList = new List<System.Windows.Controls.Control>();
-        private static System.Windows.Threading.DispatcherTimer dispatcherTimer = new System.Windows.Threading.DispatcherTimer();
+        private System.Windows.Threading.DispatcherTimer dispatcherTimer = new System.Windows.Threading.DispatcherTimer();
         private static int currentDisplayAd = 0;
 
         private static bool isFirstAd = true;
@@ -299,6 +299,12 @@ namespace MyAdControl
             // Place the ad control in the LayoutRoot grid at the appropriate location
             foreach (System.Windows.Controls.Control adControl in adControlList)
             {
+                // the ad controls are shared: take them from another RotateAd still showing them
+                System.Windows.Controls.Panel oldParent = adControl.Parent as System.Windows.Controls.Panel;
+                if (oldParent != null)
+                {
+                    oldParent.Children.Remove(adControl);
+                }
                 LayoutRoot.Children.Add(adControl);
             }
 
