@@ -440,6 +440,7 @@ namespace SOMAWP7
         {
             somaAd.NewAdAvailable -= somaAd_NewAdAvailable;
             somaAd.Dispose();
+            if (animationTimer != null) { animationTimer.Dispose(); }
             this.webBrowserAdImage.Visibility = Visibility.Collapsed;
         }
 
@@ -508,6 +509,7 @@ namespace SOMAWP7
                 }
                 else
                 {
+                    adClickThruUri = somaAd.Uri;
                     this.webBrowserAdImage.NavigateToString(@"
           <!DOCTYPE html PUBLIC ""-//W3C//DTD XHTML 1.0 Transitional//EN"" ""http://www.w3.org/TR/xhtml1/DTD/xhtml1-transitional.dtd"">
           <html>
@@ -523,6 +525,7 @@ namespace SOMAWP7
                     popupAd.Begin();
                     object state = new object();
                     System.Threading.TimerCallback timerDelegate = new System.Threading.TimerCallback(animationTimer_Tick);
+                    if (animationTimer != null) { animationTimer.Dispose(); }
                     animationTimer = new System.Threading.Timer(timerDelegate, state, _popupAdDuration, 0);
                 }                  
             }
@@ -556,6 +559,8 @@ namespace SOMAWP7
 
         private void UserControl_LayoutUpdated(object sender, EventArgs e)
         {
+            // an ad (or its error) is shown: keep it
+            if (adCounter > 0) { return; }
             // Required for not fully filled ad space or animation - fetch phone background color
             this.Resources["PhoneBackgroundColor"].ToString();
             string colourBackground;

@@ -201,6 +201,7 @@ namespace Servers
         }
 
         /// <summary>The SOMA ad answer for the request's ad space: an image ad, a text ad when kws is "text",
+        /// an image ad with no link when kws is "nolink" or with a missing image when it is "noimage",
         /// an error when pub or adspace is 0.</summary>
         private static string SomaAd(Dictionary<string, string> query)
         {
@@ -212,10 +213,11 @@ namespace Servers
             string server = "http://soma.adserver.example";
             string space = "pub=" + pub + "&amp;adspace=" + adspace;
             string target = server + "/landing?" + space;
+            string link = text ? target : server + "/oapi/" + (kws == "noimage" ? "missing" : "image") + ".gif?" + space + "&amp;width=" + query.GetValueOrDefault("width") + "&amp;height=" + query.GetValueOrDefault("height");
             return "<response><status>success</status><user><id>" + pub + "</id></user><ads>"
                 + "<ad id=\"" + adspace + "\" type=\"" + (text ? "TXT" : "IMG") + "\"><log-id>" + pub + "-" + adspace + "</log-id>"
                 + "<valid start=\"0\" end=\"0\" max=\"1\"/>"
-                + "<link>" + (text ? target : server + "/oapi/image.gif?" + space + "&amp;width=" + query.GetValueOrDefault("width") + "&amp;height=" + query.GetValueOrDefault("height")) + "</link>"
+                + (kws == "nolink" ? "" : "<link>" + link + "</link>")
                 + "<action target=\"" + target + "\" type=\"LINK\" acc=\"1\"/>"
                 + (text ? "<adtext>Ad for publisher " + pub + ", ad space " + adspace + "</adtext>" : "")
                 + "<beacons><beacon>" + server + "/oapi/beacon?" + space + "</beacon></beacons></ad></ads></response>";

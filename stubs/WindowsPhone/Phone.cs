@@ -317,6 +317,7 @@ namespace System.Device.Location
 
         public void Start() { }
         public void Stop() { }
+        public void Dispose() { }
     }
 }
 

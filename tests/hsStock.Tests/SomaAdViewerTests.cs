@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.IO.IsolatedStorage;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Microsoft.Phone.Controls;
 using SOMAWP7;
 using WindowsPhone;
@@ -27,6 +29,8 @@ namespace hsStock.Tests
             return screen;
         }
 
+        private string PhoneNumberHashSent() => Regex.Match(servers.Requests.Last(r => r.Contains("reqAd.jsp")), "msisdnhash=([^&]*)").Groups[1].Value;
+
         [Fact]
         public void AnImageAdIsShownCountedByItsBeaconAndATapOpensItsTarget()
         {
@@ -34,6 +38,8 @@ namespace hsStock.Tests
             PhoneScreen screen = ShowAds(viewer, "<img src=http://soma.adserver.example/oapi/image.gif?pub=923817&adspace=65737318&width=480&height=800 ");
             Assert.Contains("content=\" width=300, height=50, initial-scale=1.5", screen.Text);
             Assert.True(screen.WaitUntil(() => servers.Requests.Contains("http://soma.adserver.example/oapi/beacon?pub=923817&adspace=65737318"), 5));
+            PhoneScreen.Show(viewer);
+            Assert.Contains("<img src=http://soma.adserver.example/oapi/image.gif?", screen.Text);
 
             screen.Tap(viewer);
             Assert.EndsWith("[web browser] http://soma.adserver.example/landing?pub=923817&adspace=65737318\n", output.ToString());
@@ -44,14 +50,29 @@ namespace hsStock.Tests
         [Fact]
         public void ATextAdShowsItsTextAndAnErrorShowsOnlyWithShowErrors()
         {
+            IsolatedStorageSettings.ApplicationSettings.Remove("phoneNumberHash");
             var text = new SomaAdViewer { Pub = 5, Adspace = 6, Kws = "text" };
-            ShowAds(text, "<title>Smaato Ad Text</title></head> <body>Ad for publisher 5, ad space 6 </body>");
+            PhoneScreen screen = ShowAds(text, "<title>Smaato Ad Text</title></head> <body>Ad for publisher 5, ad space 6 </body>");
+            string firstPhone = PhoneNumberHashSent();
+            screen.Tap(text);
+            Assert.EndsWith("[web browser] http://soma.adserver.example/landing?pub=5&adspace=6\n", output.ToString());
             text.StopAds();
 
+            // an image ad with no link, or whose image is not found
+            IsolatedStorageSettings.ApplicationSettings.Remove("phoneNumberHash");
+            var noLink = new SomaAdViewer { Pub = 5, Adspace = 6, Kws = "nolink", ShowErrors = true };
+            ShowAds(noLink, "<p>Error Code: 108</p>");
+            Assert.NotEqual(firstPhone, PhoneNumberHashSent());
+            noLink.StopAds();
+            var noImage = new SomaAdViewer { Pub = 5, Adspace = 6, Kws = "noimage", ShowErrors = true };
+            ShowAds(noImage, "<p> Communications failure retrieving the ad image: NotFound </p>");
+            noImage.StopAds();
+
             var error = new SomaAdViewer { Pub = 0, Adspace = 6, ShowErrors = true };
-            PhoneScreen screen = ShowAds(error, "<p>Error Code: 107</p> <p> Unknown publisher or ad space: pub=0, adspace=6 </p>");
+            screen = ShowAds(error, "<p>Error Code: 107</p> <p> Unknown publisher or ad space: pub=0, adspace=6 </p>");
+            string opened = output.ToString();
             screen.Tap(error);
-            Assert.DoesNotContain("[web browser]", output.ToString());
+            Assert.DoesNotContain("[web browser]", output.ToString().Substring(opened.Length));
             error.StopAds();
 
             var quiet = new SomaAdViewer { Pub = 0, Adspace = 6 };

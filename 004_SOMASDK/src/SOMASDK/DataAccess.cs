@@ -121,6 +121,7 @@ namespace SOMAWP7
 
                     Globals.errorMessage3 = httpResponseTemp.StatusDescription.ToString();
                     Globals.errorMessage1 = httpResponseTemp.StatusCode.ToString();
+                    httpResponseTemp.Close();
                 }
             }
             catch (IOException ex)
@@ -235,6 +236,7 @@ namespace SOMAWP7
 
                     Globals.errorMessage3 = httpResponseTemp.StatusDescription.ToString();
                     Globals.errorMessage1 = httpResponseTemp.StatusCode.ToString();
+                    httpResponseTemp.Close();
                 }
             }
             catch (Exception ex)

@@ -60,13 +60,13 @@ namespace SOMAWP7
                 }
                 else
                 {
-                    Random rnd = new Random(1650234567);  // To generate hash confidential value
+                    Random rnd = new Random();  // To generate hash confidential value
                     var hasher = new System.Security.Cryptography.SHA256Managed();
-                    byte[] data = hasher.ComputeHash(System.Text.Encoding.BigEndianUnicode.GetBytes(rnd.ToString()));
+                    byte[] data = hasher.ComputeHash(System.Text.Encoding.BigEndianUnicode.GetBytes(rnd.Next().ToString()));
                     System.Text.StringBuilder sb = new System.Text.StringBuilder();
                     foreach (byte b in data)
                     {
-                        sb.Append(String.Format("{0:X}", b));
+                        sb.Append(String.Format("{0:X2}", b));
                     }
                     phoneNumberHash = sb.ToString();
                     mySettings.Add(phoneNumberHashName, phoneNumberHash);

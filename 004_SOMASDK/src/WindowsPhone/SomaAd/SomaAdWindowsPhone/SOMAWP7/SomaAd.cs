@@ -97,7 +97,7 @@ namespace SOMAWP7
             StringBuilder hashString = new StringBuilder();
             foreach (byte x in hash)
             {
-                hashString.Append(String.Format("{0:X}", x)); 
+                hashString.Append(String.Format("{0:X2}", x)); 
             }
             _session = hashString.ToString();
 
@@ -122,7 +122,7 @@ namespace SOMAWP7
         {
             switch (e.Status)
             {
-                case GeoPositionStatus.Ready:
+                case GeoPositionStatus.Disabled:
                     // check to see whether the user has disabled the Location Service.
                     if (watcher.Permission == GeoPositionPermission.Denied)
                     {
@@ -135,15 +135,15 @@ namespace SOMAWP7
                     }
                     break;
 
-                case GeoPositionStatus.NoData:
+                case GeoPositionStatus.Initializing:
                     geoStatus = "location is initializing";
                     break;
 
-                case GeoPositionStatus.Disabled:
+                case GeoPositionStatus.NoData:
                     geoStatus = "Location data is not available.";
                     break;
 
-                case GeoPositionStatus.Initializing:
+                case GeoPositionStatus.Ready:
                     geoStatus = "Location data is available.";
                     GeoCoordinate coord = watcher.Position.Location;
                     _gps = coord.Latitude.ToString() + "%2C" + coord.Longitude.ToString();
@@ -381,14 +381,14 @@ namespace SOMAWP7
             // add what parameters we have
             if (_age > 0) { adXmlSb.Append("&age=" + _age.ToString()); }
             if (_gender != String.Empty && _gender!= null) { adXmlSb.Append("&gender=" + _gender); }
-            if (_kws != String.Empty && _kws != null) { adXmlSb.Append("&kws=" + _kws); }
-            if (_qs != String.Empty && _qs != null) { adXmlSb.Append("&qs=" + _qs); }
-            if (_city != String.Empty && _city!= null) { adXmlSb.Append("&city=" + _city); }
-            if (_country != String.Empty && _country != null) { adXmlSb.Append("&country=" + _country); }
-            if (_countrycode != String.Empty && _countrycode != null) { adXmlSb.Append("&countrycode=" + _countrycode); }
+            if (_kws != String.Empty && _kws != null) { adXmlSb.Append("&kws=" + System.Uri.EscapeDataString(_kws)); }
+            if (_qs != String.Empty && _qs != null) { adXmlSb.Append("&qs=" + System.Uri.EscapeDataString(_qs)); }
+            if (_city != String.Empty && _city!= null) { adXmlSb.Append("&city=" + System.Uri.EscapeDataString(_city)); }
+            if (_country != String.Empty && _country != null) { adXmlSb.Append("&country=" + System.Uri.EscapeDataString(_country)); }
+            if (_countrycode != String.Empty && _countrycode != null) { adXmlSb.Append("&countrycode=" + System.Uri.EscapeDataString(_countrycode)); }
             if (_gps != String.Empty && _gps != null) { adXmlSb.Append("&gps=" + _gps); }
-            if (_state != String.Empty && _state != null) { adXmlSb.Append("&state=" + _state); }
-            if (_zip != String.Empty && _zip != null) { adXmlSb.Append("&zip=" + _zip); }
+            if (_state != String.Empty && _state != null) { adXmlSb.Append("&state=" + System.Uri.EscapeDataString(_state)); }
+            if (_zip != String.Empty && _zip != null) { adXmlSb.Append("&zip=" + System.Uri.EscapeDataString(_zip)); }
 
             // after since this "portrait" flag is not a hardcoded switch but a variable flag we need to determint at runtime if portrait or not
             adXmlSb.Append("&portrait=" + _portrait);
@@ -582,6 +582,10 @@ namespace SOMAWP7
                         string eString = "";
                         if (returnXML != null) { eString = returnXML.ToString();}
                         ErrorLog.PutError("no Image url specified in Response XML", "", "", eString, this);
+                        _status = "error";
+                        _errorCode = "108";
+                        _errorDescription = "No ad image url in the ad";
+                        notifyUser();
                     }
                     else
                     {
@@ -592,7 +596,14 @@ namespace SOMAWP7
                         }
                         catch (Exception e)
                         {
-                            ErrorLog.PutError("HTTP Get for Ad Image failed", e.Message, e.InnerException.ToString(), e.StackTrace, this);
+                            myDataAccess.NewFileAvailable -= new DataAccess.OnFileAvailable(myDataAccess_NewAdImageAvailable);
+                            string eString = "";
+                            if (e.InnerException != null) { eString = e.InnerException.ToString(); }
+                            ErrorLog.PutError("HTTP Get for Ad Image failed", e.Message, eString, e.StackTrace, this);
+                            _status = "error";
+                            _errorCode = "108";
+                            _errorDescription = "HTTP Get for Ad Image failed: " + e.Message;
+                            notifyUser();
                         }
                     }
                 }
@@ -677,11 +688,11 @@ namespace SOMAWP7
                     if (Globals.errorMessage1 != "NotFound")
                     {
                         ErrorLog.PutError("Error occurred during retrieval of ad Image", Globals.errorMessage1, Globals.errorMessage2, Globals.errorMessage3, this);
-                        _status = "error";
-                        _errorCode = "108";
-                        _errorDescription = "Communications failure retrieving the ad image: " + Globals.errorMessage1;
-                        notifyUser();
                     }
+                    _status = "error";
+                    _errorCode = "108";
+                    _errorDescription = "Communications failure retrieving the ad image: " + Globals.errorMessage1;
+                    notifyUser();
                 }
             }
             catch (Exception e)
@@ -706,7 +717,10 @@ namespace SOMAWP7
                 if (Globals.returnContentType != "image/gif" && Globals.returnContentType != "" && Globals.returnContentType != null)
                 {
                     IsolatedStorageFile myIso = IsolatedStorageFile.GetUserStoreForApplication();
-                    _adImage.SetSource(new IsolatedStorageFileStream(adImageFilename, FileMode.Open, myIso));
+                    using (IsolatedStorageFileStream adImageStream = new IsolatedStorageFileStream(adImageFilename, FileMode.Open, myIso))
+                    {
+                        _adImage.SetSource(adImageStream);
+                    }
                     myIso.Dispose();
                 }
                 else   // do not give Silverlight Image an GIF MIME type!!   violates Microsoft MarketPlace rules
@@ -782,6 +796,7 @@ namespace SOMAWP7
             {
                 watcher.StatusChanged -= new EventHandler<GeoPositionStatusChangedEventArgs>(watcher_StatusChanged);
                 watcher.Stop();
+                watcher.Dispose();
             }
 
             Globals.Dispose();
