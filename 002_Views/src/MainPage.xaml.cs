@@ -77,6 +77,10 @@ namespace hsStock
             {
                 Deployment.Current.Dispatcher.BeginInvoke(() =>
                 {
+                    if (app.ViewModel.Items.Count == 0)
+                    {
+                        return; // 列表已清空, 回到本页时重新开始更新
+                    }
                     string currentCollectionTime = app.ViewModel.Items[app.ViewModel.Items.Count - 1].DisplayedDateTime;
                     this.UpdatedTimeTextBlock.Text = currentCollectionTime;
 

@@ -70,7 +70,7 @@ namespace hsStock.Tests
         [Fact]
         public void DeletingAStockAsksFirstAndTheListIsSavedWhenTheAppCloses()
         {
-            var screen = Phone.Start("cancel\nok\n");
+            var screen = Phone.Start("cancel\nok\nok\n");
             screen.Hold("深证成指");
             Assert.Contains("-- menu: [删除]", screen.Text);
             screen.Tap("删除");
@@ -85,6 +85,15 @@ namespace hsStock.Tests
 
             var again = PhoneHost.Start.App();
             Assert.Equal(new[] { "上证指数" }, ((App)again.App).ViewModel.Items.Select(stock => stock.Name));
+
+            // the last stock is deleted while its quote is on the way
+            ErrorLogger.PullLogAndDeleteLogFile();
+            again.Tap("刷新");
+            System.Threading.Thread.Sleep(1000);
+            again.Hold("上证指数");
+            again.Tap("删除");
+            again.Wait(1);
+            Assert.Null(ErrorLogger.PullLogAndDeleteLogFile());
             again.Close();
         }
 

@@ -27,6 +27,7 @@ namespace hsStock
                 {
                     id = value;
                     NotifyPropertyChanged("Id");
+                    NotifyPropertyChanged("Detail_DiplayedNameAndId");
                 }
             }
         }
@@ -44,6 +45,7 @@ namespace hsStock
                 {
                     name = value;
                     NotifyPropertyChanged("Name");
+                    NotifyPropertyChanged("Detail_DiplayedNameAndId");
                 }
             }
         }
@@ -438,6 +440,7 @@ namespace hsStock
                 if (value != date)
                 {
                     date = value;
+                    NotifyPropertyChanged("DisplayedDateTime");
                 }
             }
         }

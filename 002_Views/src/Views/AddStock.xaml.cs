@@ -54,7 +54,7 @@ namespace hsStock.Views
                 return;
             }
             //http://stock1.sina.cn/prog/wapsite/stock/v2/search.php?keyword=%e5%b9%bf%e5%8f%91
-            string searchUrl = "http://stock1.sina.cn/prog/wapsite/stock/v2/search.php?keyword=" + keyWord;
+            string searchUrl = "http://stock1.sina.cn/prog/wapsite/stock/v2/search.php?keyword=" + Uri.EscapeDataString(keyWord);
             try
             {
                 ProgressBar.IsIndeterminate = true;
@@ -170,6 +170,10 @@ namespace hsStock.Views
                         {
                             startIndex += "title=\"".Length;
                             int endIndex = s.IndexOf('-', startIndex);
+                            if (endIndex < 0)
+                            {
+                                endIndex = s.IndexOf('"', startIndex);
+                            }
                             string displayName = s.Substring(startIndex, endIndex - startIndex);
                             stockQueryResults.Add(new StockQueryResult { StockId = stockId, StockDisplayName = displayName });
                         }
