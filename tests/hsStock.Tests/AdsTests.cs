@@ -119,7 +119,7 @@ namespace hsStock.Tests
             Assert.Contains("[ad: Microsoft Advertising", alone.Text);
             screen.Tap("关于");
             Assert.True(alone.WaitUntil(() => alone.Text.Contains("[ad: MobFox MOBFOX_"), 26), alone.Text);
-            ((Panel)screen.Page.Content).Children.Add(second);
+            ((Panel)screen.Page.Content).Children.Add(second); // it leaves with the app, its timer stopped
             screen.Close();
         }
     }
