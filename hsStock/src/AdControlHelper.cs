@@ -49,8 +49,8 @@ namespace hsStock
             }
             if (width == 480 && height == 80)
             {
-                string adUnitiId = AdsConfigManager.Instance.GetUnitId(AdConfigInfo.Type_MsAd, "hsStock");
-                AdControl newControl = InitAdControl("YOUR_AD_APPLICATION_ID", adUnitiId, 480, 80);
+                string adUnitId = AdsConfigManager.Instance.GetUnitId(AdConfigInfo.Type_MsAd, "hsStock");
+                AdControl newControl = InitAdControl("YOUR_AD_APPLICATION_ID", adUnitId, width, height);
                 if (newControl != null)
                 {
                     adControlList.Add(newControl);

@@ -89,10 +89,10 @@ namespace hsStock
                     {
                         if ((now - LastUpdateTimeString_UpdatedTime).TotalSeconds > 30)
                         {
-                            DispatcherTimer dispatcherTimer1 = new DispatcherTimer();
-                            dispatcherTimer1.Interval = TimeSpan.FromMinutes(1);
-                            dispatcherTimer1.Tick += new EventHandler(dispatcherTimer_Tick);
-                            dispatcherTimer1.Start();
+                            DispatcherTimer dispatcherTimer = new DispatcherTimer();
+                            dispatcherTimer.Interval = TimeSpan.FromMinutes(1);
+                            dispatcherTimer.Tick += new EventHandler(dispatcherTimer_Tick);
+                            dispatcherTimer.Start();
                             return;
                         }
                     }
@@ -110,10 +110,10 @@ namespace hsStock
                     }
                     else
                     {
-                        DispatcherTimer dispatcherTimer2 = new DispatcherTimer();
-                        dispatcherTimer2.Interval = TimeSpan.FromMilliseconds(3000 - milliseconds);
-                        dispatcherTimer2.Tick += new EventHandler(dispatcherTimer_Tick);
-                        dispatcherTimer2.Start();
+                        DispatcherTimer dispatcherTimer = new DispatcherTimer();
+                        dispatcherTimer.Interval = TimeSpan.FromMilliseconds(3000 - milliseconds);
+                        dispatcherTimer.Tick += new EventHandler(dispatcherTimer_Tick);
+                        dispatcherTimer.Start();
                     }
                     StockFailedCount = 0;
                 });
@@ -145,7 +145,7 @@ namespace hsStock
             StockDataViewModel stockDataViewModel = (sender as ListBox).SelectedItem as StockDataViewModel;
             if (stockDataViewModel != null)
             {
-                (Application.Current as App).CurrentDisplayStockDataViewModel = (sender as ListBox).SelectedItem as StockDataViewModel;
+                app.CurrentDisplayStockDataViewModel = stockDataViewModel;
                 (sender as ListBox).SelectedItem = null;
                 this.NavigationService.Navigate(new Uri("/Views/StockDetail.xaml", UriKind.Relative));
             }

@@ -118,9 +118,7 @@ namespace hsStock
             string downloadedString = null;
             try
             {
-                var webRequest = data.WebRequest as System.Net.HttpWebRequest;
-
-                WebResponse webResponse = webRequest.EndGetResponse(result);
+                WebResponse webResponse = data.WebRequest.EndGetResponse(result);
                 using (Stream stream = webResponse.GetResponseStream())
                 {
                     byte[] bytes = new byte[stream.Length];

@@ -28,7 +28,7 @@ namespace hsStock.Views
 
             StockChart.LoadingFailed += new EventHandler<UnhandledExceptionEventArgs>(StockChart_LoadingFailed);
 
-            stock = (Application.Current as App).CurrentDisplayStockDataViewModel;
+            stock = app.CurrentDisplayStockDataViewModel;
             this.DataContext = this.stock;
 
             this.stock.ChartUrl = SinaStockService.Instance.GetStockImageUri_Min(stock);
@@ -72,7 +72,7 @@ namespace hsStock.Views
             this.stopUpdate = false;
             this.navigatedAway = false;
             this.StockFailedCount = 0;
-            this.StockCharUpdateCount = 0;
+            this.StockChartUpdateCount = 0;
             SinaStockService.Instance.StockFailedEvent += Instance_StockFailedEvent;
             SinaStockService.Instance.StockUpdatedEvent += Instance_StockUpdatedEvent;
 
@@ -171,7 +171,7 @@ namespace hsStock.Views
             }
         }
 
-        private int StockCharUpdateCount;
+        private int StockChartUpdateCount;
 
         private DateTime LastUpdateTime;
 
@@ -184,10 +184,10 @@ namespace hsStock.Views
             {
                 this.LastUpdateTime = DateTime.Now;
 
-                this.StockCharUpdateCount++;
-                if (this.StockCharUpdateCount % 10 == 0)
+                this.StockChartUpdateCount++;
+                if (this.StockChartUpdateCount % 10 == 0)
                 {
-                    this.StockCharUpdateCount = 0;
+                    this.StockChartUpdateCount = 0;
                     UpdateStockData();
                 }
                 else
