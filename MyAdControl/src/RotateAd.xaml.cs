@@ -105,16 +105,16 @@ namespace MyAdControl
         {
             if (adControl is MobFox.Ads.AdControl)
             {
-                ((MobFox.Ads.AdControl)adControl).Margin = new Thickness(0, 80, 0, 0);
+                adControl.Margin = new Thickness(0, 80, 0, 0);
             }
             else if (adControl is Microsoft.Advertising.Mobile.UI.AdControl)
             {
-                ((Microsoft.Advertising.Mobile.UI.AdControl)adControl).Visibility = Visibility.Collapsed;
+                adControl.Visibility = Visibility.Collapsed;
             }
             else if (adControl is Google.AdMob.Ads.WindowsPhone7.WPF.BannerAd)
             {
                 // 80pix
-                ((Google.AdMob.Ads.WindowsPhone7.WPF.BannerAd)adControl).Margin = new Thickness(0, 80, 0, 0);
+                adControl.Margin = new Thickness(0, 80, 0, 0);
             }
         }
 
@@ -122,15 +122,15 @@ namespace MyAdControl
         {
             if (adControl is MobFox.Ads.AdControl)
             {
-                ((MobFox.Ads.AdControl)adControl).Margin = new Thickness(0);
+                adControl.Margin = new Thickness(0);
             }
             else if (adControl is Microsoft.Advertising.Mobile.UI.AdControl)
             {
-                ((Microsoft.Advertising.Mobile.UI.AdControl)adControl).Visibility = Visibility.Visible;
+                adControl.Visibility = Visibility.Visible;
             }
             else if (adControl is Google.AdMob.Ads.WindowsPhone7.WPF.BannerAd)
             {
-                ((Google.AdMob.Ads.WindowsPhone7.WPF.BannerAd)adControl).Margin = new Thickness(0);
+                adControl.Margin = new Thickness(0);
             }
         }
 

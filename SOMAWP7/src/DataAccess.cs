@@ -52,14 +52,14 @@ namespace SOMAWP7
                 Globals.errorMessage2 = "Get File Failed";
                 if (ex.Status.ToString()=="Timeout" || (ex.Response == null))
                 {
-                    Globals.errorMessage1 = ex.Message.ToString();
+                    Globals.errorMessage1 = ex.Message;
                     Globals.errorMessage3 = ex.Status.ToString();
                 }
                 else 
                 {
                     HttpWebResponse httpResponseTemp = (HttpWebResponse)ex.Response;
 
-                    Globals.errorMessage3 = httpResponseTemp.StatusDescription.ToString();
+                    Globals.errorMessage3 = httpResponseTemp.StatusDescription;
                     Globals.errorMessage1 = httpResponseTemp.StatusCode.ToString();
                 }
             }
@@ -112,14 +112,14 @@ namespace SOMAWP7
                 Globals.errorMessage2 = "Get File Failed";
                 if (ex.Status.ToString() == "Timeout" || (ex.Response == null))
                 {
-                    Globals.errorMessage1 = ex.Message.ToString();
+                    Globals.errorMessage1 = ex.Message;
                     Globals.errorMessage3 = ex.Status.ToString();
                 }
                 else
                 {
                     HttpWebResponse httpResponseTemp = (HttpWebResponse)ex.Response;
 
-                    Globals.errorMessage3 = httpResponseTemp.StatusDescription.ToString();
+                    Globals.errorMessage3 = httpResponseTemp.StatusDescription;
                     Globals.errorMessage1 = httpResponseTemp.StatusCode.ToString();
                     httpResponseTemp.Close();
                 }
@@ -182,14 +182,14 @@ namespace SOMAWP7
                 Globals.errorMessage2 = "Get File Failed";
                 if (ex.Status.ToString() == "Timeout" || (ex.Response == null))
                 {
-                    Globals.errorMessage1 = ex.Message.ToString();
+                    Globals.errorMessage1 = ex.Message;
                     Globals.errorMessage3 = ex.Status.ToString();
                 }
                 else
                 {
                     HttpWebResponse httpResponseTemp = (HttpWebResponse)ex.Response;
 
-                    Globals.errorMessage3 = httpResponseTemp.StatusDescription.ToString();
+                    Globals.errorMessage3 = httpResponseTemp.StatusDescription;
                     Globals.errorMessage1 = httpResponseTemp.StatusCode.ToString();
                 }
             }
@@ -227,14 +227,14 @@ namespace SOMAWP7
                 Globals.errorMessage2 = "Get File Failed";
                 if (ex.Status.ToString() == "Timeout" || (ex.Response == null))
                 {
-                    Globals.errorMessage1 = ex.Message.ToString();
+                    Globals.errorMessage1 = ex.Message;
                     Globals.errorMessage3 = ex.Status.ToString();
                 }
                 else
                 {
                     HttpWebResponse httpResponseTemp = (HttpWebResponse)ex.Response;
 
-                    Globals.errorMessage3 = httpResponseTemp.StatusDescription.ToString();
+                    Globals.errorMessage3 = httpResponseTemp.StatusDescription;
                     Globals.errorMessage1 = httpResponseTemp.StatusCode.ToString();
                     httpResponseTemp.Close();
                 }

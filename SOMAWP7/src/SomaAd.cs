@@ -110,9 +110,7 @@ namespace SOMAWP7
 
         private void watcher_StatusChanged(object sender, GeoPositionStatusChangedEventArgs e)
         {
-            Dispatcher deployDispatcher = Deployment.Current.Dispatcher;
-
-            deployDispatcher.BeginInvoke(() =>
+            Deployment.Current.Dispatcher.BeginInvoke(() =>
             {
                 MyStatusChanged(e);
             });
@@ -675,9 +673,7 @@ namespace SOMAWP7
                         reader.Close();
                         myIso.Dispose();
 
-                        Dispatcher deployDispatcher = Deployment.Current.Dispatcher;
-
-                        deployDispatcher.BeginInvoke(() =>
+                        Deployment.Current.Dispatcher.BeginInvoke(() =>
                         {
                             processReturnedImage(adImageFileName);
                         });
@@ -759,9 +755,7 @@ namespace SOMAWP7
             {
                 object sender = new object();
                 EventArgs e = new EventArgs();
-                Dispatcher deployDispatcher = Deployment.Current.Dispatcher;
-
-                deployDispatcher.BeginInvoke(() =>
+                Deployment.Current.Dispatcher.BeginInvoke(() =>
                 {
                     NewAdAvailable(sender, e);
                 });

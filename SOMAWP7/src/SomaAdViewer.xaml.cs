@@ -471,7 +471,7 @@ namespace SOMAWP7
                 else if (somaAd.AdType == "IMG")
                 {
                     this.webBrowserAdImage.Visibility = Visibility.Collapsed;
-                    if (((BitmapSource)somaAd.AdImage).PixelHeight == 0 || (somaAd.ContentType == "image/gif"))
+                    if (somaAd.AdImage.PixelHeight == 0 || (somaAd.ContentType == "image/gif"))
                     {
                         // Native GIF ad - cannot obtain in PixelHeight or width
                         // Images are always 300 by 50 so set those values.
@@ -480,7 +480,7 @@ namespace SOMAWP7
                     }
                     else
                     {
-                        if ((((BitmapSource)somaAd.AdImage).PixelHeight) > this.webBrowserAdImage.ActualHeight)
+                        if (somaAd.AdImage.PixelHeight > this.webBrowserAdImage.ActualHeight)
                         {
                             // Crop the ad if required
                             adPixelHeight = (this.webBrowserAdImage.ActualHeight).ToString();
@@ -489,8 +489,8 @@ namespace SOMAWP7
                         else
                         {
                             // Ad as is
-                            adPixelHeight = ((BitmapSource)somaAd.AdImage).PixelHeight.ToString();
-                            adPixelWidth = ((BitmapSource)somaAd.AdImage).PixelWidth.ToString();
+                            adPixelHeight = somaAd.AdImage.PixelHeight.ToString();
+                            adPixelWidth = somaAd.AdImage.PixelWidth.ToString();
                         }
                     }
                     adClickThruUri = somaAd.Uri;
@@ -562,7 +562,6 @@ namespace SOMAWP7
             // an ad (or its error) is shown: keep it
             if (adCounter > 0) { return; }
             // Required for not fully filled ad space or animation - fetch phone background color
-            this.Resources["PhoneBackgroundColor"].ToString();
             string colourBackground;
             if (this.Resources["PhoneBackgroundColor"].ToString() == "#FFFFFFFF")
             {
